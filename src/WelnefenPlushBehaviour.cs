@@ -121,8 +121,9 @@ namespace WelviRel
                 // Bounce ease out with overshoot
                 float bounceT = 1f - Mathf.Cos(t * Mathf.PI * 2f) * Mathf.Pow(1f - t, 2f);
                 // bounceT is 0 at t=0 and 1 at t=1; at t=0.5 it is 1 - cos(pi)*0.25 = 1.25, so the
-                // scale overshoots past the original size before settling.
-                meshTransform.localScale = Vector3.Lerp(squeezedScale, meshOriginalScale, bounceT);
+                // scale overshoots past the original size before settling. Lerp would clamp bounceT to 1
+                // and lose the overshoot, so the unclamped form is used.
+                meshTransform.localScale = Vector3.LerpUnclamped(squeezedScale, meshOriginalScale, bounceT);
                 yield return null;
             }
 

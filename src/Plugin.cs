@@ -76,8 +76,9 @@ namespace WelviRel
             {
                 Logger.LogInfo($"Removing existing {existingGrabbable.GetType().Name} component (will add WelnefenPlushBehaviour instead)");
                 // DestroyImmediate is needed because plain Destroy is deferred, so the old grab
-                // component would still exist when the prefab is registered.
-                Object.DestroyImmediate(existingGrabbable);
+                // component would still exist when the prefab is registered. The prefab is a bundle
+                // asset, and the engine destroys part of an asset only when that is allowed.
+                Object.DestroyImmediate(existingGrabbable, true);
             }
 
             // Add our custom behaviour

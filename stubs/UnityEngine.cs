@@ -14,6 +14,7 @@ namespace UnityEngine
     {
         private static readonly List<(Object obj, float due)> pendingDestroys = new List<(Object, float)>();
         private bool destroyed;
+        internal bool isAsset;
 
         public virtual string name { get; set; }
 
@@ -36,7 +37,18 @@ namespace UnityEngine
         // The object is taken away at the end of the first frame that ends t seconds from now.
         public static void Destroy(Object obj, float t = 0f) => pendingDestroys.Add((obj, Time.time + t));
 
-        public static void DestroyImmediate(Object obj) => obj.DestroyNow();
+        // As in the engine, an object that a bundle loaded, or a part of one, is only destroyed when asked for.
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        {
+            if (obj.IsAsset && !allowDestroyingAssets)
+            {
+                Debug.LogError($"Refused to destroy asset {obj.name}: allowDestroyingAssets is false");
+                return;
+            }
+            obj.DestroyNow();
+        }
+
+        internal virtual bool IsAsset => isAsset;
 
         internal virtual void DestroyNow() => destroyed = true;
 
@@ -121,6 +133,8 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+
+        internal override bool IsAsset => gameObject.isAsset;
 
         internal virtual Component CopyTo(GameObject owner)
         {
@@ -317,6 +331,7 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine($"Warning: {message}");
+        public static void LogError(object message) => Console.WriteLine($"Error: {message}");
     }
 
     public struct LayerMask
@@ -373,6 +388,7 @@ namespace UnityEngine
         {
             if (!File.Exists(path)) return null;
             built.TryGetValue(Path.GetFullPath(path), out Dictionary<string, Object> assets);
+            foreach (Object asset in assets?.Values ?? Enumerable.Empty<Object>()) asset.isAsset = true;
             return new AssetBundle { assetNames = File.ReadAllLines(path), assets = assets ?? new Dictionary<string, Object>() };
         }
 

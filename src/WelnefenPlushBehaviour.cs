@@ -368,7 +368,10 @@ namespace WelviRel
 
             if (particleShader != null)
             {
-                renderer.material = new Material(particleShader);
+                // The material is not part of the object, so it is destroyed along with it.
+                Material confettiMaterial = new Material(particleShader);
+                renderer.material = confettiMaterial;
+                Destroy(confettiMaterial, 3f);
             }
 
             // Fade out over lifetime

@@ -388,8 +388,9 @@ namespace UnityEngine
         {
             if (!File.Exists(path)) return null;
             built.TryGetValue(Path.GetFullPath(path), out Dictionary<string, Object> assets);
-            foreach (Object asset in assets?.Values ?? Enumerable.Empty<Object>()) asset.isAsset = true;
-            return new AssetBundle { assetNames = File.ReadAllLines(path), assets = assets ?? new Dictionary<string, Object>() };
+            assets = assets ?? new Dictionary<string, Object>();
+            foreach (Object asset in assets.Values) asset.isAsset = true;
+            return new AssetBundle { assetNames = File.ReadAllLines(path), assets = assets };
         }
 
         public string[] GetAllAssetNames() => assetNames;

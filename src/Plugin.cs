@@ -18,9 +18,9 @@ namespace WelviRel
         {
             string assemblyLocation = Assembly.GetExecutingAssembly().Location;
             // The asset bundle file "kuriieplush" must sit in the same folder as the plugin DLL.
-            string modelDirectory = Path.Combine(Path.GetDirectoryName(assemblyLocation), "kuriieplush");
+            string bundlePath = Path.Combine(Path.GetDirectoryName(assemblyLocation), "kuriieplush");
 
-            AssetBundle assets = AssetBundle.LoadFromFile(modelDirectory);
+            AssetBundle assets = AssetBundle.LoadFromFile(bundlePath);
 
             // Without the bundle nothing is registered, and the item never appears.
             if (assets == null)

@@ -196,7 +196,7 @@ namespace WelviRel
 
                             // Check if it's a ParticleSystem or GameObject
                             ParticleSystem confetti = value as ParticleSystem;
-                            if (confetti != null && confetti != null)
+                            if (confetti != null)
                             {
                                 Debug.Log($"[WelnefenPlush] Found game confetti: {field.Name}");
                                 SpawnConfettiFromPrefab(confetti.gameObject);
@@ -204,7 +204,7 @@ namespace WelviRel
                             }
 
                             GameObject confettiObj = value as GameObject;
-                            if (confettiObj != null && confettiObj != null)
+                            if (confettiObj != null)
                             {
                                 // A GameObject field only counts if it carries a ParticleSystem,
                                 // since the spawned copy is played through that component.
